@@ -92,10 +92,11 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
         snprintf(buf, sizeof buf, "%s", lines[place.key]);
         value = trim(strchr(buf, '=') + 1);
     }
-    len = size > 0 ? (int)strlen(value) : 0;
-    if (len > size - 1)
-        len = size - 1;
+    len = 0;
     if (size > 0) {
+        len = (int)strlen(value);
+        if (len > size - 1)
+            len = size - 1;
         memcpy(ret, value, len);
         ret[len] = 0;
     }
