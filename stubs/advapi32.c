@@ -1,7 +1,9 @@
 /* Stand-in for advapi32.dll on Linux, loaded by Mono as libadvapi32.so: the registry calls behind
    RegistryMonitor, over the files of Mono's own registry. RegOpenKeyEx resolves a key of
    HKEY_CURRENT_USER to its folder under $HOME/.mono/registry/CurrentUser; RegNotifyChangeKeyValue
-   returns when the content of the key's values.xml changes; RegCloseKey ends a wait in progress. */
+   returns when the content of the key's values.xml differs from what the handle last saw (at the
+   open, or at the last change returned), so that no change made meanwhile is lost; RegCloseKey ends
+   a wait in progress. */
 #include <ctype.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -15,7 +17,7 @@
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_INVALID_HANDLE 6
 
-typedef struct { char *values; volatile int closed; } regkey_t;
+typedef struct { char *values, *seen; volatile int closed; } regkey_t;
 
 static char *read_all(const char *path)
 {
@@ -31,6 +33,22 @@ static char *read_all(const char *path)
         text[n += got] = 0;
     }
     fclose(f);
+    return text;
+}
+
+/* Mono truncates values.xml before it writes it: the content counts once two reads agree. */
+static char *read_settled(const char *path)
+{
+    char *text = read_all(path), *again;
+    for (;;) {
+        usleep(50 * 1000);
+        again = read_all(path);
+        if (strcmp(text, again) == 0)
+            break;
+        free(text);
+        text = again;
+    }
+    free(again);
     return text;
 }
 
@@ -51,21 +69,23 @@ long RegOpenKeyEx(void *hkey, const char *subkey, unsigned int options, unsigned
     key = calloc(1, sizeof *key);
     key->values = malloc(strlen(dir) + sizeof "/values.xml");
     sprintf(key->values, "%s/values.xml", dir);
+    key->seen = read_settled(key->values);
     *result = key;
     return ERROR_SUCCESS;
 }
 
 long RegNotifyChangeKeyValue(regkey_t *key, int subtree, unsigned int filter, void *event, int async)
 {
-    char *before = read_all(key->values), *now;
+    char *now;
     int changed = 0;
     while (!changed && !key->closed) {
         usleep(200 * 1000);
-        now = read_all(key->values);
-        changed = strcmp(before, now) != 0;
-        free(now);
+        now = read_settled(key->values);
+        changed = strcmp(key->seen, now) != 0;
+        free(changed ? key->seen : now);
+        if (changed)
+            key->seen = now;
     }
-    free(before);
     return changed ? ERROR_SUCCESS : ERROR_INVALID_HANDLE;
 }
 
