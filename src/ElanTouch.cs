@@ -8,8 +8,6 @@ namespace PrideNo
     public class ElanTouch
     {
         public const int TP_SUCCESS = 0;
-        public const int TP_ERR_NO_DEVICE = -1;
-        public const int TP_ERR_TIMEOUT = -2;
 
         [DllImport("ElanTouch.dll")]
         public static extern int Connect(int nVID, int nPID, bool bReserved);

@@ -80,7 +80,11 @@ long RegNotifyChangeKeyValue(regkey_t *key, int subtree, unsigned int filter, vo
     int changed = 0;
     while (!changed && !key->closed) {
         usleep(200 * 1000);
-        now = read_settled(key->values);
+        now = read_all(key->values);
+        if (strcmp(key->seen, now) != 0) {
+            free(now);
+            now = read_settled(key->values);
+        }
         changed = strcmp(key->seen, now) != 0;
         free(changed ? key->seen : now);
         if (changed)
