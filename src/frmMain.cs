@@ -381,9 +381,9 @@ namespace PrideNo
             else
                 cbBeep.Checked = false;
             m_NotifyIcon = new NotifyIcon();
-            // A relative path is resolved against the current working directory, not the
-            // executable folder.
-            m_NotifyIcon.Icon = new Icon("Elan.ico");
+            // The icon is read from the executable folder, so that a start from another working
+            // directory, such as auto-start at login, finds it too.
+            m_NotifyIcon.Icon = new Icon(System.IO.Path.Combine(Application.StartupPath, "Elan.ico"));
             m_NotifyIcon.Text = "Contoso IPC Touch Tool";
             m_NotifyIcon.MouseClick += new MouseEventHandler(m_NotifyIcon_MouseClick);
             // The selected screen is kept mapped when monitors are added, removed or resized.
@@ -396,8 +396,8 @@ namespace PrideNo
         protected static void
         GetParamValue(ref int nValue, string sGroupName, string sParamName, string sDefault, string sPath, bool bHex = false)
         {
-            // On a parse failure nValue keeps whatever it held before, and the error is only
-            // written to the console.
+            // On a parse failure nValue takes the default, and the error is written to the
+            // console.
             string strValue = IniReadValue(sGroupName, sParamName, sPath, sDefault);
             try
             {
@@ -415,6 +415,7 @@ namespace PrideNo
             {
                 string log = string.Format("[{0}] \n     {1} = {2}     //{3}", sGroupName, sParamName, strValue, err.Message.ToString());
                 Console.WriteLine(log);
+                nValue = bHex ? int.Parse(sDefault, System.Globalization.NumberStyles.HexNumber) : Convert.ToInt32(sDefault);
             }   
         }
 
@@ -653,16 +654,18 @@ namespace PrideNo
         {
             MethodInvoker Invoker = null;
             // Runs on a pool thread. Every second it asks the UI thread, through Invoke, to try
-            // xSetupTouchScreen again, and it stops only after one attempt succeeds and sets
-            // m_bConnected. The delegate is built once and reused.
+            // xSetupTouchScreen again unless an arrival has connected meanwhile, and it stops once
+            // m_bConnected is set or the form is gone. The delegate is built once and reused.
             while (m_bConnected != true)
             {
                 Thread.Sleep(1000);
+                if (this.IsDisposed)
+                    break;
                 if (Invoker == null)
                 {
                     Invoker = delegate
                     {
-                        if (xSetupTouchScreen())
+                        if (m_bConnected == false && xSetupTouchScreen())
                         {
                             xEnableUI();
                             m_bConnected = true;
@@ -677,6 +680,7 @@ namespace PrideNo
         #region Form Method
         protected override void OnHandleCreated(EventArgs e)
         {
+            base.OnHandleCreated(e);
             // register the class to receive USB device notifications
             m_HIDEventHandle = Win32.RegisterForUsbEvents(this.Handle, Win32.HIDGuid);
             bool bLockWTS = Win32.RegisterWTS(this.Handle);
@@ -705,7 +709,7 @@ namespace PrideNo
             int nRelaunch = 0;
             if (regRelaunch == null)
             {
-                Registry.CurrentUser.CreateSubKey(REG_MONITOR_SUB_KEY);
+                Registry.CurrentUser.CreateSubKey(REG_MONITOR_SUB_KEY).Close();
                 regRelaunch = Registry.CurrentUser.OpenSubKey(REG_MONITOR_SUB_KEY, true);
                 regRelaunch.SetValue("Relaunch", 0);
             }
@@ -722,6 +726,7 @@ namespace PrideNo
             if (regRelaunch != null)
             {
                 regRelaunch.SetValue("Relaunch", 1);
+                regRelaunch.Close();
             }
 
             // Changes under the same key are watched. A write there brings the tray window back
@@ -792,6 +797,7 @@ namespace PrideNo
             if (regRelaunch != null)
             {
                 regRelaunch.SetValue("Relaunch", 1);
+                regRelaunch.Close();
             }            
         }
 

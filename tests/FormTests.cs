@@ -17,9 +17,19 @@ namespace PrideNo.Tests
         private const int WTS_SESSION_UNLOCK = 0x8;
 
         [Fact]
-        public void Start_ShowsTheWindowAndRunsLoad_ExitSavesScreen()
+        public void Start_FromAnotherFolder_ShowsTheWindowAndRunsLoad_ExitSavesScreen()
         {
-            frmMain form = StartForm(null, null);
+            string sFolder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetTempPath();
+            frmMain form;
+            try
+            {
+                form = StartForm(null, null);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = sFolder;
+            }
             Assert.True(form.Visible);
             Assert.Equal("PrideNo", form.Text);
             Assert.Equal(1, Registry.CurrentUser.OpenSubKey(@"Software\ELAN\IPC").GetValue("Relaunch"));
@@ -158,6 +168,13 @@ namespace PrideNo.Tests
                 Send(form, Win32.WM_POWERBROADCAST, Win32.PBT_APMRESUMEAUTOMATIC, IntPtr.Zero);
                 Assert.True(Pump(3000, () => btnTouchSet.Enabled));
                 Assert.Equal(1, ElanTouch.GetHIDDeviceCount());
+
+                // An arrival that connects while the resume retry waits leaves it nothing to do.
+                Send(form, Win32.WM_POWERBROADCAST, Win32.PBT_APMSUSPEND, IntPtr.Zero);
+                Send(form, Win32.WM_POWERBROADCAST, Win32.PBT_APMRESUMEAUTOMATIC, IntPtr.Zero);
+                Send(form, Win32.WM_DEVICECHANGE, (int)Win32.WM_DEVICECHANGE_EVENT.DBT_DEVICEARRIVAL, IntPtr.Zero);
+                Pump(1500, null);
+                Assert.Single(Get<System.Collections.Generic.List<ElanHIDDevice>>(form, "m_ElanHIDDevList"));
             }
             finally
             {

@@ -32,6 +32,7 @@ namespace PrideNo.Tests
         public static frmMain StartForm(string sIni, string sDevices)
         {
             File.Delete(IniPath);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Elan.ico"), Path.Combine(Application.StartupPath, "Elan.ico"), true);
             if (sIni != null)
                 File.WriteAllText(IniPath, "[Setting]\r\n" + sIni);
             SetDevices(sDevices);
