@@ -17,7 +17,7 @@ namespace PrideNo
         private Rectangle m_rScreen;
         private Thread m_ReadThread;
         private volatile bool m_bSimulate;
-        public int m_nBeepSound;
+        private int m_nBeepSound;
         public int DBClickMaxInterval = 200;    // (ms)
         public int LongClickMinInterval = 1000; // (ms)
         /// <summary>

@@ -838,7 +838,7 @@ namespace PrideNo
                 Rectangle rScreenBounds = Screen.PrimaryScreen.Bounds;
                 mElanHIDDev.DBClickMaxInterval = m_nDBClkMaxInterval;
                 mElanHIDDev.LongClickMinInterval = m_nLongClkInterval;
-                mElanHIDDev.m_nBeepSound = m_nBeepSound;
+                mElanHIDDev.BeepSound = m_nBeepSound;
                 mElanHIDDev.SetScreenResolution(rScreenBounds.Width, rScreenBounds.Height, 0, 0);
                 // While the session is locked, new devices are put in TP mode instead of
                 // simulating the mouse.
