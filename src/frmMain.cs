@@ -413,7 +413,7 @@ namespace PrideNo
             }
             catch (System.Exception err)
             {
-                string log = string.Format("[{0}] \n     {1} = {2}     //{3}", sGroupName, sParamName, strValue, err.Message.ToString());
+                string log = string.Format("[{0}] \n     {1} = {2}     //{3}", sGroupName, sParamName, strValue, err.Message);
                 Console.WriteLine(log);
                 nValue = bHex ? int.Parse(sDefault, System.Globalization.NumberStyles.HexNumber) : Convert.ToInt32(sDefault);
             }   
@@ -423,12 +423,8 @@ namespace PrideNo
         {
             // Values longer than the 254-character buffer come back truncated.
             StringBuilder Ret = new StringBuilder(255);
-            {
-                Win32.GetPrivateProfileString(Section, Key, Default, Ret, 255, sPath);
-                if (Ret != null)
-                    return Ret.ToString();
-            }
-            return Default;
+            Win32.GetPrivateProfileString(Section, Key, Default, Ret, 255, sPath);
+            return Ret.ToString();
         }
 
         /// <summary>
@@ -591,8 +587,7 @@ namespace PrideNo
         private void HandleBroadcastEvent(Message m)
         {
             int nDevCnt;
-            System.IntPtr wParam = m.WParam;
-            switch (wParam.ToInt32())
+            switch (m.WParam.ToInt32())
             {
                 case Win32.PBT_APMRESUMEAUTOMATIC:
                     // Reconnecting after resume is done off the UI thread, so this message handler
@@ -704,8 +699,7 @@ namespace PrideNo
             // The Relaunch value under HKCU is a launch marker. The first run creates it as 0 and
             // shows the window. Any later run finds it above 0 and starts hidden in the tray. It
             // is then set to 1 for next time.
-            RegistryKey regRelaunch = null;
-            regRelaunch = Registry.CurrentUser.OpenSubKey(REG_MONITOR_SUB_KEY, true);
+            RegistryKey regRelaunch = Registry.CurrentUser.OpenSubKey(REG_MONITOR_SUB_KEY, true);
             int nRelaunch = 0;
             if (regRelaunch == null)
             {
@@ -777,21 +771,16 @@ namespace PrideNo
 
         private void OnRegChanged(object obj, EventArgs evt)
         {
-            MethodInvoker InvokeMethod = null;
             // Invoke runs the show on the form's thread whichever thread raises RegChanged. The
             // form is restored only when it is sitting in the tray.
             if (m_NotifyIcon.Visible == true)
             {
-                if (InvokeMethod == null)
+                this.Invoke((MethodInvoker)delegate
                 {
-                    InvokeMethod = delegate
-                    {
-                        this.Show();
-                        this.WindowState = FormWindowState.Normal;
-                        m_NotifyIcon.Visible = false;
-                    };
-                }
-                this.Invoke(InvokeMethod);
+                    this.Show();
+                    this.WindowState = FormWindowState.Normal;
+                    m_NotifyIcon.Visible = false;
+                });
             }
             RegistryKey regRelaunch = Registry.CurrentUser.OpenSubKey(REG_MONITOR_SUB_KEY, true);
             if (regRelaunch != null)
